@@ -1,0 +1,8 @@
+namespace WorkPlan.Core
+{
+	public interface IPlanCommand
+	{
+		void Execute();
+		void Unexecute();
+	}
+}
