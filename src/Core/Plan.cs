@@ -73,7 +73,7 @@ namespace WorkPlan.Core
 
 		private void TaskListChanging(object sender, ListChangedEventArgs e)
 		{
-			if (e.ListChangedType == ListChangedType.ItemDeleted)
+			if (e.ListChangedType == ListChangedType.ItemDeleted && !IsPendingTaskEvent(e))
 			{
 				if (e.NewIndex != (tasks.Count - 1) || !tasks[e.NewIndex].IsEmpty)
 				{
@@ -528,6 +528,7 @@ namespace WorkPlan.Core
 				return;
 			}
 
+			commandHistory.RemoveRange(commandHistoryCursor + 1, commandHistory.Count - commandHistoryCursor - 1);
 			commandHistory.Add(command);
 			commandHistoryCursor++;
 		}

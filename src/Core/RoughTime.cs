@@ -1,0 +1,6 @@
+namespace WorkPlan.Core
+{
+	internal class RoughTime
+	{
+	}
+}
