@@ -35,7 +35,7 @@ namespace WorkPlan.Core
 
 		public bool Includes(DateTime day)
 		{
-			return day.Ticks >= start.Ticks && day.Ticks <= end.Ticks;
+			return day.Ticks >= start.Ticks && day.Date.Ticks <= end.Ticks;
 		}
 
 		public string Dates
@@ -52,12 +52,14 @@ namespace WorkPlan.Core
 
 			set
 			{
-				int separator = value.IndexOf("-");
+				// where a date itself holds "-", only the " - " that the getter writes parts a range
+				string rangeSeparator = new DateTime().ToShortDateString().Contains("-") ? " - " : "-";
+				int separator = value.IndexOf(rangeSeparator);
 
 				if (separator != -1)
 				{
 					start = DateTime.Parse(value.Substring(0, separator));
-					end = DateTime.Parse(value.Substring(separator + 1));
+					end = DateTime.Parse(value.Substring(separator + rangeSeparator.Length));
 				}
 				else
 				{

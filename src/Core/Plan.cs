@@ -465,19 +465,19 @@ namespace WorkPlan.Core
 			string fileName = this.FileName;
 			string title;
 
+			// temporarily save to a file we can do the transform on, so that unsaved edits are exported
+
+			// can save the file without having the dirty bit set
+			bool isDirty = IsDirty;
+
+			string transformFileName = System.IO.Path.GetTempFileName();
+			File.SetAttributes(transformFileName, FileAttributes.Temporary);
+			SaveRaw(transformFileName);
+			SetDirty(isDirty);
+
 			if (fileName == null)
 			{
-				// temporarily save to a file we can do the transform on
-
-				// can save the file without having the dirty bit set
-				bool isDirty = IsDirty;
-
-				fileName = System.IO.Path.GetTempFileName();
-				File.SetAttributes(fileName, FileAttributes.Temporary);
-				SaveRaw(fileName);
-
 				title = "New Plan";
-				SetDirty(isDirty);
 			}
 			else
 			{
@@ -499,7 +499,7 @@ namespace WorkPlan.Core
 				args.AddParam("title", "", title);
 				args.AddParam("update-time", "", DateTime.Now.ToString());
 
-				transform.Transform(fileName, args, writer);
+				transform.Transform(transformFileName, args, writer);
 			}
 			finally
 			{
@@ -512,6 +512,8 @@ namespace WorkPlan.Core
 				{
 					writer.Close();
 				}
+
+				File.Delete(transformFileName);
 			}
 		}
 
@@ -597,7 +599,7 @@ namespace WorkPlan.Core
 			using (StreamReader file = new StreamReader(fileName))
 			{
 				string contents = file.ReadToEnd();
-				System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex(@"([0-9]{4}-[0-9]{2}-[0-9]{2})T[0-9]{2}:[0-9]{2}:[0-9]{2}(.[0-9]+)?-[0-9]{2}:[0-9]{2}");
+				System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex(@"([0-9]{4}-[0-9]{2}-[0-9]{2})T[0-9]{2}:[0-9]{2}:[0-9]{2}(.[0-9]+)?[-+][0-9]{2}:[0-9]{2}");
 				data = reg.Replace(contents, "$1");
 			}
 		}

@@ -452,6 +452,7 @@ namespace WorkPlan.Core
 				Id = editCache.Id;
 				Number = editCache.Number;
 				IsDone = editCache.IsDone;
+				ActualFinishDate = editCache.ActualFinishDate;
 				Name = editCache.Name;
 				Group = editCache.Group;
 				Effort = editCache.Effort;

@@ -95,12 +95,14 @@ namespace WorkPlan.Core.Tests
 			Assert.Equal(new[] { "Design", "UI", "16 hrs", "notes" }, new[] { task.Name, task.Group, task.Effort, task.Notes });
 			Assert.Equal("Build", new Task(new[] { "Build" }).Name);
 
+			task.ActualFinish = "12/22/2026";
 			task.BeginEdit();
 			task.Name = "Build";
 			task.Effort = "1";
 			task.Notes = null;
+			task.IsDone = false;
 			task.CancelEdit();
-			Assert.Equal(new[] { "Design", "UI", "16 hrs", "notes" }, new[] { task.Name, task.Group, task.Effort, task.Notes });
+			Assert.Equal(new[] { "Design", "UI", "16 hrs", "notes", "12/22/2026" }, new[] { task.Name, task.Group, task.Effort, task.Notes, task.ActualFinish });
 		}
 
 		[Fact]
@@ -157,9 +159,13 @@ namespace WorkPlan.Core.Tests
 			Assert.Equal("12/24/2026", day.Dates);
 
 			NonWorkingTime range = new NonWorkingTime("12/24/2026 - 12/26/2026", null);
-			Assert.True(range.Includes(new DateTime(2026, 12, 26)));
+			Assert.True(range.Includes(new DateTime(2026, 12, 26, 9, 0, 0)));
 			Assert.False(range.Includes(new DateTime(2026, 12, 27)));
 			Assert.Equal("12/24/2026 - 12/26/2026", range.Dates);
+
+			CultureInfo.CurrentCulture = new CultureInfo("sv-SE");
+			Assert.Equal("2026-12-24", new NonWorkingTime("2026-12-24", null).Dates);
+			Assert.Equal("2026-12-24 - 2026-12-26", new NonWorkingTime("2026-12-24 - 2026-12-26", null).Dates);
 		}
 
 		[Fact]
@@ -281,6 +287,9 @@ namespace WorkPlan.Core.Tests
 			Assert.Equal(plan.LinkedCsvExport, loaded.LinkedCsvExport);
 			Assert.Equal(new[] { "Dev", "first", "12/22/2026" }, new[] { loaded.Tasks[1].Group, loaded.Tasks[1].Notes, loaded.Tasks[0].ActualFinish });
 			Assert.Equal(plan.EndDate, loaded.EndDate);
+			loaded.Tasks[1].Notes = "second";
+			loaded.Save(Path.Combine(folder, "copy.xml"));
+			Assert.Contains("\"second\"", File.ReadAllText(plan.LinkedCsvExport));
 			loaded.Save();
 		}
 
@@ -324,7 +333,7 @@ namespace WorkPlan.Core.Tests
 		public void OlderFileWithTimesAndOffsetsLoads()
 		{
 			string file = Path.Combine(folder, "old.xml");
-			File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><Plan><StartDate>2006-05-01T00:00:00.0000000-07:00</StartDate>"
+			File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><Plan><StartDate>2006-05-01T00:00:00.0000000+02:00</StartDate>"
 				+ "<Tasks><Task><Name>Design</Name><Effort>12 hrs</Effort><Start>2006-05-01T00:00:00.0000000-07:00</Start></Task></Tasks></Plan>");
 
 			Plan plan = Plan.Load(file);
