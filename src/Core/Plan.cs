@@ -165,7 +165,7 @@ namespace WorkPlan.Core
 
 			set
 			{
-				DateTime newStartDate = WorkPlan.Core.PlanCalendar.CreateDate(value.Year, value.Month, value.Day);
+				DateTime newStartDate = PlanCalendar.CreateDate(value.Year, value.Month, value.Day);
 
 				if (!startDate.Equals(newStartDate))
 				{

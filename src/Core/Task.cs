@@ -246,7 +246,7 @@ namespace WorkPlan.Core
 				// if the actual finish is later that the predicted finish, use the date only
 				if (actualFinish.CompareTo(finish) > 0)
 				{
-					actualFinish = Core.PlanCalendar.CreateDate(actualFinish.Year, actualFinish.Month, actualFinish.Day);
+					actualFinish = PlanCalendar.CreateDate(actualFinish.Year, actualFinish.Month, actualFinish.Day);
 					return actualFinish;
 				}
 
@@ -338,7 +338,7 @@ namespace WorkPlan.Core
 				else
 				{
 					remainingEffort -= hoursToday;
-					finish = Core.PlanCalendar.CreateDate(finish.Year, finish.Month, finish.Day).AddDays(1);
+					finish = PlanCalendar.CreateDate(finish.Year, finish.Month, finish.Day).AddDays(1);
 				}
 			}
 
@@ -362,7 +362,7 @@ namespace WorkPlan.Core
 
 			do
 			{
-				start = Core.PlanCalendar.CreateDate(start.Year, start.Month, start.Day).AddDays(1);
+				start = PlanCalendar.CreateDate(start.Year, start.Month, start.Day).AddDays(1);
 			}
 			while (calendar.GetHoursForDay(start) == 0);
 
