@@ -563,8 +563,7 @@ namespace WorkPlan.Core
 			try
 			{
 				suspendCommandHistory = true;
-				int index = ++commandHistoryCursor;
-				commandHistory[index].Execute();
+				commandHistory[++commandHistoryCursor].Execute();
 			}
 			finally
 			{

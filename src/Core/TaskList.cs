@@ -38,8 +38,7 @@ namespace WorkPlan.Core
 
 			if (itemIndex == pendingIndex)
 			{
-				Task nt = this.Items[itemIndex];
-				nt.IsPending = false;
+				this.Items[itemIndex].IsPending = false;
 
                 OnListChanged(new ListChangedEventArgs(ListChangedType.ItemAdded, itemIndex));
 
